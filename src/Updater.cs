@@ -72,7 +72,7 @@ namespace CpuSpeedMonitor {
             } else nextCheckUtc = DateTime.UtcNow.AddHours(1);
         }
 
-        const string ManifestUrl = "https://updates.example/downloads/cpu-speed-monitor/v4/version.json";
+        const string ManifestUrl = UpdateCore.ManifestUrl;
         /// <summary>
         /// 10 &lt;&lt; 20 = 10,485,760 bytes.
         /// </summary>
