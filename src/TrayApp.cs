@@ -235,7 +235,7 @@ namespace CpuSpeedMonitor {
                 } catch { }
                 ui.Post(delegate {
                     cpuTemp = cpu; gpuTemp = gpu; gpuName = name; readingTemps = false;
-                    tempPart = "Temp CPU " + Core.TempShort(cpu) + (gpu != null ? ", GPU " + Core.TempShort(gpu) : "");
+                    tempPart = "CPU " + Core.TempShort(cpu) + (gpu != null ? " GPU " + Core.TempShort(gpu) : "");
                     UpdateTooltip();
                 }, null);
             });

@@ -63,9 +63,9 @@ namespace CpuSpeedMonitor.Tests {
             Assert.Equal("1 min", Core.Duration(59.6));
             Assert.Equal("1 min 30 s", Core.Duration(90));
             Assert.Equal("1 h 2 min", Core.Duration(3725));
-            Assert.Equal("CPU 2.10 GHz\nPing 5 ms\nTemp CPU n/a", Core.Tooltip("CPU 2.10 GHz", "Ping 5 ms", "Temp CPU n/a", "", 63));
+            Assert.Equal("CPU 2.10 GHz\nPing 5 ms\nCPU n/a", Core.Tooltip("CPU 2.10 GHz", "Ping 5 ms", "CPU n/a", "", 63));
             // too long: the temperature goes first, then the text is cut
-            Assert.Equal("CPU 2.10 GHz\nPing 5 ms\nLast update check failed", Core.Tooltip("CPU 2.10 GHz", "Ping 5 ms", "Temp CPU 45C/113F, GPU 60C/140F", "Last update check failed", 63));
+            Assert.Equal("CPU 2.10 GHz\nPing 5 ms\nLast update check failed", Core.Tooltip("CPU 2.10 GHz", "Ping 5 ms", "CPU 45C/113F GPU 60C/140F", "Last update check failed", 63));
             Assert.Equal(63, Core.Tooltip(new string('x', 80), "", "", "", 63).Length);
         }
 
