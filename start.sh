@@ -22,4 +22,8 @@ if [ -z "$DISPLAY" ]; then
   sleep 1
 fi
 export PATH="$PWD/stubs:$PATH" LD_LIBRARY_PATH="$PWD/bin/run${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}" MONO_IOMAP=all
-mono bin/run/CpuSpeedMonitor.exe
+rc=0
+mono "$PWD/bin/run/CpuSpeedMonitor.exe" || rc=$?
+# a restart (update, crash guard, memory watchdog) goes on with the same display
+while pgrep -f "$PWD/bin/run/CpuSpeedMonitor.exe" >/dev/null; do sleep 1; done
+exit $rc

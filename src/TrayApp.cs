@@ -12,6 +12,7 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using System.Windows.Forms;
+using Microsoft.Win32;
 
 // The tray program: two tray icons (the program's and the ping's) with one menu, and a one-second
 // timer that pings, reads the CPU clock and temperatures, writes the daily ping log, watches the
@@ -73,6 +74,7 @@ namespace CpuSpeedMonitor {
             pingIcon = new NotifyIcon { Icon = DrawIcon("--", Color.Gray), ContextMenuStrip = menu, Text = "Ping " + PingTarget, Visible = true };
             mainIcon.DoubleClick += delegate { ShowHistory(); };
             pingIcon.DoubleClick += delegate { ShowHistory(); };
+            SystemEvents.PowerModeChanged += OnPowerModeChanged;
 
             if (confirmPath != null) {
                 try { File.WriteAllText(confirmPath, AppVersion); } catch { }
@@ -128,6 +130,9 @@ namespace CpuSpeedMonitor {
             pending.Add(new KeyValuePair<string, string>(Core.LogFileName(utc.ToLocalTime()), Core.CsvLine(utc, PingTarget, ms, status)));
             UpdatePingIcon(t);
         }
+
+        // after sleep: a run cut off by it ends at its last failure and tells no "recovered"
+        void OnPowerModeChanged(object sender, PowerModeChangedEventArgs e) { if (e.Mode == PowerModes.Resume) Tracker.Reset(); }
 
         // the last 5 s as the ping icon, PingLine and the tooltip's ping part
         void UpdatePingIcon(long nowTicks) {
@@ -334,6 +339,7 @@ namespace CpuSpeedMonitor {
         public void ExitApp() {
             Exiting = true;
             timer.Stop();
+            SystemEvents.PowerModeChanged -= OnPowerModeChanged;
             FlushLog();
             if (history != null && !history.IsDisposed) history.Close();
             foreach (NotifyIcon i in new[] { mainIcon, pingIcon }) if (i != null) { i.Visible = false; i.Dispose(); }
