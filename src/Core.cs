@@ -349,7 +349,7 @@ namespace CpuSpeedMonitor
         {
             // 19 is "ping-" (5) plus the date (10) plus ".csv" (4).
             if (fileName == null || fileName.Length != 19 || !fileName.StartsWith("ping-") || !fileName.EndsWith(".csv")) return null;
-            return DateTime.TryParseExact(fileName.Substring(5, 10), "yyyy-MM-dd", Inv, System.Globalization.DateTimeStyles.None, out DateTime d) ? (DateTime?)d : null;
+            return DateTime.TryParseExact(fileName.Substring(5, 10), "yyyy-MM-dd", Inv, DateTimeStyles.None, out DateTime d) ? (DateTime?)d : null;
         }
 
         // which of these file names to delete - nothing here touches the disk
@@ -379,7 +379,7 @@ namespace CpuSpeedMonitor
         static string Clean(string s)
         {
             if (s == null) return "";
-            var b = new System.Text.StringBuilder(s.Length);
+            var b = new StringBuilder(s.Length);
             foreach (char ch in s) b.Append(ch == ',' || ch == '"' || ch == '\r' || ch == '\n' ? ' ' : ch);
             return b.ToString().Trim();
         }
@@ -397,7 +397,7 @@ namespace CpuSpeedMonitor
                 // The ring size is guessed at one row per 30 bytes plus 16, capped at maxRows.
                 // Extra rows overwrite the oldest, so the last rows survive. Example: a 3,000-byte
                 // file gives 116 slots.
-                int guess = (int)Math.Min((long)maxRows, Math.Max(1, fs.Length / 30 + 16));
+                int guess = (int)Math.Min(maxRows, Math.Max(1, fs.Length / 30 + 16));
                 var r = new PingRing(guess);
                 string[] fmts = { "yyyy-MM-ddTHH:mm:sszzz", "yyyy-MM-ddTHH:mm:ss" };
                 string line;
@@ -408,7 +408,7 @@ namespace CpuSpeedMonitor
                     // skipped.
                     if (f.Length < 4) continue;
                     // Rows without an offset are read as local time.
-                    if (!DateTimeOffset.TryParseExact(f[0].Trim(), fmts, Inv, System.Globalization.DateTimeStyles.AssumeLocal, out DateTimeOffset t)) continue;
+                    if (!DateTimeOffset.TryParseExact(f[0].Trim(), fmts, Inv, DateTimeStyles.AssumeLocal, out DateTimeOffset t)) continue;
                     int ms = -1; if (int.TryParse(f[2].Trim(), out int m) && m >= 0) ms = m;
                     // Everything after the third comma is the status.
                     r.Add(t.UtcDateTime.Ticks, ms, string.Join(",", f, 3, f.Length - 3).Trim());
