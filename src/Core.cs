@@ -165,9 +165,9 @@ namespace CpuSpeedMonitor
             if (Down)
             {
                 Down = false;
-                // Ticks are 100 ns, so 10,000,000 per second. The length is measured from the
-                // first failure: a first failure 30 s before the reply gives 30.0.
-                LastDownSec = (ticks - RunStart) / 10000000.0;
+                // The length is measured from the first failure: a first failure 30 s before the
+                // reply gives 30.0.
+                LastDownSec = (ticks - RunStart) / (double)TimeSpan.TicksPerSecond;
                 note = "recovered";
             }
             ConsecFail = 0;
@@ -312,7 +312,7 @@ namespace CpuSpeedMonitor
         {
             var start = new DateTime(o.StartTicks, DateTimeKind.Utc).ToLocalTime();
             var end = new DateTime(o.EndTicks, DateTimeKind.Utc).ToLocalTime();
-            string len = Duration((o.EndTicks - o.StartTicks) / 10000000.0);
+            string len = Duration((o.EndTicks - o.StartTicks) / (double)TimeSpan.TicksPerSecond);
             // Day names and AM/PM come from the current culture, not Inv.
             if (o.Ongoing) return string.Format("{0} to now  (ongoing, {1}, {2} missed)", start.ToString("ddd h:mm:ss tt"), len, o.Count);
             return string.Format("{0} to {1}  ({2}, {3} missed)", start.ToString("ddd h:mm:ss tt"), end.ToString("h:mm:ss tt"), len, o.Count);
