@@ -460,7 +460,7 @@ namespace CpuSpeedMonitor
         {
             // This is the whole 32-bit pixel area, size * size * 4 bytes. bgra must hold at least
             // this, with rows top-down.
-            int rowBytes = size * size * 4;                 // BGRA rows, bottom-up
+            int pixelBytes = size * size * 4;               // BGRA rows, bottom-up
             // Example: size 16 or 32 gives 4 bytes per mask row, and size 48 gives 8.
             int maskRow = ((size + 31) / 32) * 4;           // AND mask, 1bpp, rows padded to 32 bits
             int maskBytes = maskRow * size;
@@ -474,12 +474,12 @@ namespace CpuSpeedMonitor
                 bw.Write(dim); bw.Write(dim); bw.Write((byte)0); bw.Write((byte)0); // w,h,palette,reserved
                 // One colour plane, 32 bits per pixel.
                 bw.Write((ushort)1); bw.Write((ushort)32);
-                bw.Write((uint)(40 + rowBytes + maskBytes));// BITMAPINFOHEADER + pixels + mask
+                bw.Write((uint)(40 + pixelBytes + maskBytes));// BITMAPINFOHEADER + pixels + mask
                 bw.Write(22u);                              // offset, 6 + 16
                 // BITMAPINFOHEADER - height is doubled, the XOR and AND masks stack
                 bw.Write(40u); bw.Write(size); bw.Write(size * 2); bw.Write((ushort)1); bw.Write((ushort)32);
                 // Compression 0 (uncompressed), then the image data size.
-                bw.Write(0u); bw.Write((uint)(rowBytes + maskBytes));
+                bw.Write(0u); bw.Write((uint)(pixelBytes + maskBytes));
                 // Resolution and palette counts are left at 0.
                 bw.Write(0); bw.Write(0); bw.Write(0u); bw.Write(0u);
                 // Rows are written bottom-up as the bitmap expects, taken from top-down input.
