@@ -57,7 +57,7 @@ namespace CpuSpeedMonitor {
             grid.CellValueNeeded += OnCellValueNeeded;
             grid.CellFormatting += OnCellFormatting;
 
-            var bottom = new Panel { Dock = DockStyle.Top, Height = 140, Padding = new Padding(4) };
+            var middle = new Panel { Dock = DockStyle.Top, Height = 140, Padding = new Padding(4) };
             spark.Dock = DockStyle.Fill; spark.BorderStyle = BorderStyle.FixedSingle; spark.BackColor = Color.White;
             SetDoubleBuffered(spark);
             // Paint errors are swallowed so that a bad frame cannot raise an exception on the UI
@@ -68,7 +68,7 @@ namespace CpuSpeedMonitor {
             lb.SelectedIndexChanged += (s, e) => SelectOutage();
             var lblHint = new Label { Dock = DockStyle.Top, Height = 18, Text = "Outages (3+ missed pings in a row) - click one to jump to it:" };
             left.Controls.Add(lb); left.Controls.Add(lblHint);
-            bottom.Controls.Add(spark); bottom.Controls.Add(left);
+            middle.Controls.Add(spark); middle.Controls.Add(left);
 
             lblSum.Dock = DockStyle.Top; lblSum.Height = 40; lblSum.Padding = new Padding(6, 2, 6, 0);
             lblTemps.Dock = DockStyle.Top; lblTemps.Height = 22; lblTemps.Padding = new Padding(6, 4, 6, 0);
@@ -79,7 +79,7 @@ namespace CpuSpeedMonitor {
             btn.Click += (s, e) => app.OpenLogFolder();
             bar.Controls.Add(lbl); bar.Controls.Add(combo); bar.Controls.Add(btn);
 
-            Controls.Add(grid); Controls.Add(bottom); Controls.Add(lblSum); Controls.Add(lblTemps); Controls.Add(bar);
+            Controls.Add(grid); Controls.Add(middle); Controls.Add(lblSum); Controls.Add(lblTemps); Controls.Add(bar);
 
             combo.Items.Add("Live (last 24 h)");
             // Only files whose name yields a date are kept, sorted by name descending. Combo index
